@@ -10,6 +10,16 @@ using System.Text;
 
 namespace Belvivex
 {
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
+        }
+    }
+
     class Drawing
     {
         public Bitmap bg;
