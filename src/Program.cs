@@ -156,6 +156,7 @@ namespace Belvivex
                     }
                     writer.Write(0);
                 }
+                luaWriter.Close();
             }
         }
 
@@ -235,6 +236,7 @@ namespace Belvivex
                 }
                 luaWriter.Write("}");
                 luaWriter.Close();
+                codeReader.Close();
                 // Shows the glyph count and the top of the last row.
                 MessageBox.Show(count.ToString() + " " + y.ToString());
             }
