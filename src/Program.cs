@@ -145,10 +145,7 @@ namespace Belvivex
                         writer.Write(v1Bytes);
                         writer.Write(flags);
                         x += charWidth;
-                        // The wrap test runs after the advance and uses x alone, so a glyph can
-                        // start at x == width and lie wholly outside the atlas before the wrap
-                        // happens.
-                        if (x > width)
+                        if (x + charWidth > bg.Width)
                         {
                             x = 0;
                             y += lineHeight;

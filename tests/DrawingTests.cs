@@ -39,6 +39,10 @@ namespace Belvivex
             // B: x 20, one Latin advance of 20, one row of 26 on a 200 by 100 atlas.
             Assert.Equal(new float[] { 0.1f, 0.74f, 0.2f, 1f }, glyphRectangle(data, 1));
             Assert.Equal(15558, BitConverter.ToInt32(data, 72 + 20 + 16));
+            // K would start at the right edge: it opens the second row.
+            Assert.Equal(new float[] { 0f, 0.48f, 0.1f, 0.74f }, glyphRectangle(data, 10));
+            Assert.Equal(new float[] { 0.3f, 0.48f, 0.42f, 0.74f }, glyphRectangle(data, 13));
+            Assert.All(Enumerable.Range(0, 15), index => Assert.InRange(glyphRectangle(data, index)[2], 0f, 1f));
         }
 
         [Fact]
