@@ -15,6 +15,7 @@ namespace Belvivex
         private PictureBox pictureBox = new PictureBox();
         private TextBox pathBox = new TextBox();
         private TextBox nameBox = new TextBox();
+        private TextBox fontFileBox = new TextBox();
         private TextBox colorBox = new TextBox();
         private NumericUpDown widthBox = new NumericUpDown();
         private NumericUpDown heightBox = new NumericUpDown();
@@ -27,6 +28,8 @@ namespace Belvivex
             drawing.font = Font;
             pathBox.Width = 300;
             nameBox.Width = 150;
+            fontFileBox.Width = 200;
+            fontFileBox.Text = drawing.fontFile;
             colorBox.Text = "#FFFFFF";
             widthBox.Maximum = 8192;
             widthBox.Value = 512;
@@ -43,17 +46,14 @@ namespace Belvivex
             Controls.Add(panel);
 
             addField("Characters file", pathBox);
-            addButton("...", delegate
-            {
-                OpenFileDialog dialog = new OpenFileDialog();
-                if (dialog.ShowDialog() == DialogResult.OK)
-                    pathBox.Text = dialog.FileName;
-            });
+            addBrowseButton(pathBox);
             addField("Name / output", nameBox);
             addField("Width", widthBox);
             addField("Height", heightBox);
             addField("Size", sizeBox);
             addField("Colour", colorBox);
+            addField("Font file", fontFileBox);
+            addBrowseButton(fontFileBox);
             addButton("Font", delegate
             {
                 FontDialog dialog = new FontDialog();
@@ -107,8 +107,19 @@ namespace Belvivex
             panel.Controls.Add(field);
         }
 
+        private void addBrowseButton(TextBox field)
+        {
+            addButton("...", delegate
+            {
+                OpenFileDialog dialog = new OpenFileDialog();
+                if (dialog.ShowDialog() == DialogResult.OK)
+                    field.Text = dialog.FileName;
+            });
+        }
+
         /// <summary>
-        /// Every button takes the glyph size from its field before its job and shows the atlas after it.
+        /// Every button takes the glyph size and the font file from their fields before its job
+        /// and shows the atlas after it.
         /// </summary>
         private void addButton(string text, Action job)
         {
@@ -118,6 +129,7 @@ namespace Belvivex
             button.Click += delegate
             {
                 drawing.size = (int)sizeBox.Value;
+                drawing.fontFile = fontFileBox.Text;
                 job();
                 pictureBox.Image = drawing.bg;
             };

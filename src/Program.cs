@@ -25,6 +25,7 @@ namespace Belvivex
         public Bitmap bg;
         public Font font;
         public int size = 24;
+        public string fontFile = "F:\\Downloads\\fashion.ttf";
 
         /// <summary>
         /// Returns size unchanged.
@@ -62,7 +63,7 @@ namespace Belvivex
         public void snowGlobe(string path, string fontName, int width, int height)
         {
             PrivateFontCollection fontCollection;
-            FontFamily family = LoadFontFamily("F:\\Downloads\\fashion.ttf", out fontCollection);
+            FontFamily family = LoadFontFamily(fontFile, out fontCollection);
             bg = new Bitmap(width, height);
             Font glyphFont = new Font(family, size - 2, FontStyle.Regular, GraphicsUnit.Pixel);
             family.Dispose();
@@ -164,7 +165,7 @@ namespace Belvivex
         public void luaFont(string path, string fontName, int width, int height)
         {
             PrivateFontCollection fontCollection;
-            FontFamily family = LoadFontFamily("F:\\Downloads\\fashion.ttf", out fontCollection);
+            FontFamily family = LoadFontFamily(fontFile, out fontCollection);
             bg = new Bitmap(width, height, PixelFormat.Format32bppArgb);
             Font glyphFont = new Font(family, size - 2, FontStyle.Regular, GraphicsUnit.Pixel);
             family.Dispose();
@@ -246,7 +247,7 @@ namespace Belvivex
         public void drawPopCap(string path, string fontName, int width, int height)
         {
             PrivateFontCollection fontCollection;
-            FontFamily family = LoadFontFamily("F:\\Downloads\\fashion.ttf", out fontCollection);
+            FontFamily family = LoadFontFamily(fontFile, out fontCollection);
             bg = new Bitmap(width, height);
             Font glyphFont = new Font(family, size - 2, FontStyle.Regular, GraphicsUnit.Pixel);
             family.Dispose();
@@ -300,7 +301,7 @@ namespace Belvivex
         public void drawMap(string path, string fontName, int width, int height)
         {
             PrivateFontCollection fontCollection;
-            FontFamily family = LoadFontFamily("F:\\Downloads\\fashion.ttf", out fontCollection);
+            FontFamily family = LoadFontFamily(fontFile, out fontCollection);
             bg = new Bitmap(width, height);
             Font glyphFont = new Font(family, size - 2, FontStyle.Regular, GraphicsUnit.Pixel);
             family.Dispose();

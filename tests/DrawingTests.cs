@@ -21,7 +21,7 @@ namespace Belvivex
         public DrawingTests()
         {
             string dejaVu = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
-            File.Copy(dejaVu, "F:\\Downloads\\fashion.ttf", true);
+            drawing.fontFile = dejaVu;
             File.Copy(dejaVu, "fz.ttf", true);
             File.WriteAllText("chars.txt", characters);
             drawing.font = new Font(FontFamily.GenericSansSerif, 12);
