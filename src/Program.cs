@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.IO;
+using System.Security;
 using System.Text;
 
 namespace Belvivex
@@ -53,6 +54,7 @@ namespace Belvivex
         {
             Bitmap source = new Bitmap(path);
             bg = new Bitmap(source, 512, 512);
+            source.Dispose();
         }
 
         /// <summary>
@@ -275,7 +277,7 @@ namespace Belvivex
                     // Rect X is moved 3 pixels right and W, H are one less than the cell, which
                     // insets the box from its neighbour; \n inside the format puts Rect and RectE
                     // on lines of their own.
-                    string symbol = string.Format("<Symbol Char = \"{0}\">\n<Rect X = \"{1}\" Y = \"{2}\" W = \"{3}\" H = \"{4}\"/>\n <RectE X = \"-1\" Y = \"0\" W = \"{3}\" H = \"{4}\" />", ch, x + 3, y, charWidth - 1, rowHeight - 1);
+                    string symbol = string.Format("<Symbol Char = \"{0}\">\n<Rect X = \"{1}\" Y = \"{2}\" W = \"{3}\" H = \"{4}\"/>\n <RectE X = \"-1\" Y = \"0\" W = \"{3}\" H = \"{4}\" />", SecurityElement.Escape(ch.ToString()), x + 3, y, charWidth - 1, rowHeight - 1);
                     xmlWriter.WriteLine(symbol);
                     xmlWriter.WriteLine("</Symbol>");
                     x += charWidth;
@@ -326,7 +328,7 @@ namespace Belvivex
                     graphics.DrawString(ch.ToString(), glyphFont, pinkBrush, new Point(x, y));
                     if (ch < 255)
                         charWidth = size - 4;
-                    string symbol = string.Format("<Symbol Char = \"{0}\">\n<Rect X = \"{1}\" Y = \"{2}\" W = \"{3}\" H = \"{4}\"/>\n <RectE X = \"-1\" Y = \"0\" W = \"{3}\" H = \"{4}\" />", ch, x + 3, y, charWidth - 1, rowHeight - 1);
+                    string symbol = string.Format("<Symbol Char = \"{0}\">\n<Rect X = \"{1}\" Y = \"{2}\" W = \"{3}\" H = \"{4}\"/>\n <RectE X = \"-1\" Y = \"0\" W = \"{3}\" H = \"{4}\" />", SecurityElement.Escape(ch.ToString()), x + 3, y, charWidth - 1, rowHeight - 1);
                     xmlWriter.WriteLine(symbol);
                     xmlWriter.WriteLine("</Symbol>");
                     x += charWidth;
@@ -437,7 +439,7 @@ namespace Belvivex
                 string header = string.Format("<Font id = \"{0}\" spacewidth = \"5\" charspacing = \"0\" lineheight = \"{1}\">", "font", size);
                 xmlWriter.WriteLine(header);
                 xmlWriter.WriteLine("<Vector id=\"layers\">");
-                string imageName = outpath.Replace(".xml", ".png");
+                string imageName = Path.ChangeExtension(outpath, ".png");
                 imageName = Path.GetFileName(imageName);
                 // The image file name is written without its directory.
                 xmlWriter.WriteLine("<Layer file=\"{0}\" padding = \"1\" color = \"{1}\" />", imageName, color);
@@ -450,7 +452,7 @@ namespace Belvivex
                     graphics.DrawString(ch.ToString(), font, textBrush, new Point(x, y));
                     if (ch < 255)
                         charWidth = (int)(size * 0.6);
-                    string entry = string.Format("<Char c= \"{0}\" ix = \"0\" iy = \"0\" bx = \"0\" by = \"0\" sw = \"{1}\" sh = \"{4}\" width=\"{1}\" sx = \"{2}\" sy = \"{3}\" />", ch, charWidth, x + 1, y, size - 2);
+                    string entry = string.Format("<Char c= \"{0}\" ix = \"0\" iy = \"0\" bx = \"0\" by = \"0\" sw = \"{1}\" sh = \"{4}\" width=\"{1}\" sx = \"{2}\" sy = \"{3}\" />", SecurityElement.Escape(ch.ToString()), charWidth, x + 1, y, size - 2);
                     xmlWriter.WriteLine(entry);
                     x += size;
                     if (x + charWidth > bg.Width)
@@ -465,7 +467,7 @@ namespace Belvivex
                 xmlWriter.Write("</Font>");
                 xmlWriter.WriteLine("</root>");
                 xmlWriter.Close();
-                bg.Save(outpath.Replace(".xml", ".png"));
+                bg.Save(Path.ChangeExtension(outpath, ".png"));
             }
         }
 
@@ -500,7 +502,7 @@ namespace Belvivex
                         charHeight = size - 4;
                     // The last value in r is named charHeight but drops to size - 4 for narrow
                     // glyphs, the same rule other methods use for widths.
-                    string entry = string.Format("<c c= \"{0}\" r=\"{1},{2},{3},{4}\" />", ch, x, y, size, charHeight);
+                    string entry = string.Format("<c c= \"{0}\" r=\"{1},{2},{3},{4}\" />", SecurityElement.Escape(ch.ToString()), x, y, size, charHeight);
                     xmlWriter.WriteLine(entry);
                     x += size + 10;
                     if (x + charHeight > bg.Width)
@@ -547,7 +549,7 @@ namespace Belvivex
                     // past the bottom: the current page is saved and the bitmap cleared for reuse.
                     if (x == 0 && y + size > bg.Height)
                     {
-                        bg.Save(outpath.Substring(0, outpath.LastIndexOf(".xml")) + plane + ".png");
+                        bg.Save(Path.ChangeExtension(outpath, null) + plane + ".png");
                         graphics.Clear(Color.FromArgb(0, 255, 255, 255));
                         plane++;
                         y = 0;
@@ -558,7 +560,7 @@ namespace Belvivex
                         charWidth = (int)(size * 0.6);
                     // The box runs lineHeight + 3 pixels down from the row top, while rows are 4 +
                     // lineHeight apart, which leaves 1 pixel between boxes.
-                    string entry = string.Format("<Char code=\"{0}\" graphic_id=\"{6}\" sx1=\"{1}\" sy1 = \"{2}\" sx2=\"{3}\" sy2=\"{4}\" advance = \"{5}\" x_offset = \"0\" y_offset = \"0\" />", ch, x, y, x + charWidth, y + lineHeight + 3, charWidth, plane);
+                    string entry = string.Format("<Char code=\"{0}\" graphic_id=\"{6}\" sx1=\"{1}\" sy1 = \"{2}\" sx2=\"{3}\" sy2=\"{4}\" advance = \"{5}\" x_offset = \"0\" y_offset = \"0\" />", SecurityElement.Escape(ch.ToString()), x, y, x + charWidth, y + lineHeight + 3, charWidth, plane);
                     x += size + 2;
                     if (x + size > bg.Width)
                     {
@@ -570,11 +572,11 @@ namespace Belvivex
                     table = table + "\n" + entry;
                 }
                 // The last page is saved even when it holds no glyph.
-                bg.Save(outpath.Substring(0, outpath.LastIndexOf(".xml")) + plane + ".png");
+                bg.Save(Path.ChangeExtension(outpath, null) + plane + ".png");
                 xmlWriter.WriteLine("<ImagePlanes count=\"{0}\">", plane + 1, encoding);
                 for (int index = 0; index <= plane; index++)
                 {
-                    xmlWriter.WriteLine("<Plane id=\"{0}\" path=\"{1}\" />", index, outpath.Substring(0, outpath.LastIndexOf(".xml")) + index + ".png", encoding);
+                    xmlWriter.WriteLine("<Plane id=\"{0}\" path=\"{1}\" />", index, Path.ChangeExtension(outpath, null) + index + ".png", encoding);
                 }
                 xmlWriter.WriteLine("</ImagePlanes>");
                 xmlWriter.WriteLine("<FontTable>");

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
 using System.Text;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Belvivex
@@ -16,6 +17,8 @@ namespace Belvivex
     {
         // 13 Latin glyphs, then two CJK glyphs.
         private const string characters = "ABCDEFGHIJKLM中文";
+        // Characters that XML writes as entities.
+        private const string edge = "ABCDEFG&<中\"";
         private Drawing drawing = new Drawing();
 
         public DrawingTests()
@@ -24,6 +27,7 @@ namespace Belvivex
             drawing.fontFile = dejaVu;
             File.Copy(dejaVu, "fz.ttf", true);
             File.WriteAllText("chars.txt", characters);
+            File.WriteAllText("edge.txt", edge);
             drawing.font = new Font(FontFamily.GenericSansSerif, 12);
         }
 
@@ -97,6 +101,8 @@ namespace Belvivex
             Assert.Contains("<Symbol Char = \"B\">\n<Rect X = \"23\" Y = \"0\" W = \"19\" H = \"24\"/>\n <RectE X = \"-1\" Y = \"0\" W = \"19\" H = \"24\" />", xml);
             Assert.Contains("<Symbol Char = \"K\">\n<Rect X = \"3\" Y = \"25\" W = \"19\" H = \"24\"/>", xml);
             Assert.Contains("<Symbol Char = \"中\">\n<Rect X = \"63\" Y = \"25\" W = \"23\" H = \"24\"/>", xml);
+            closingMessageBox(() => drawing.drawPopCap("edge.txt", "popedge", 200, 100));
+            Assert.Equal(edge, xmlText("popedge.xml", "Symbol", "Char"));
         }
 
         [Fact]
@@ -105,6 +111,8 @@ namespace Belvivex
             closingMessageBox(() => drawing.drawMap("chars.txt", "map", 200, 100));
             string xml = File.ReadAllText("map.xml");
             Assert.Contains("<Symbol Char = \"K\">\n<Rect X = \"3\" Y = \"25\" W = \"19\" H = \"24\"/>", xml);
+            closingMessageBox(() => drawing.drawMap("edge.txt", "mapedge", 200, 100));
+            Assert.Equal(edge, xmlText("mapedge.xml", "Symbol", "Char"));
         }
 
         [Fact]
@@ -134,6 +142,10 @@ namespace Belvivex
                 Assert.Equal(new Size(200, 100), atlas.Size);
                 Assert.Contains(Enumerable.Range(0, 200 * 100).Select(index => atlas.GetPixel(index % 200, index / 200)), pixel => pixel.ToArgb() == Color.Red.ToArgb());
             }
+            // An upper-case extension still gives the atlas a .png name of its own.
+            drawing.drawEmily("edge.txt", 230, 100, "#FF0000", "emilyedge.XML");
+            Assert.Equal(edge, xmlText("emilyedge.XML", "Char", "c"));
+            Assert.True(File.Exists("emilyedge.png"));
         }
 
         [Fact]
@@ -145,6 +157,8 @@ namespace Belvivex
             Assert.Contains("<c c= \"B\" r=\"34,0,24,20\" />", xml);
             Assert.Contains("<c c= \"G\" r=\"0,34,24,20\" />", xml);
             Assert.Contains("<c c= \"中\" r=\"34,68,24,24\" />", xml);
+            drawing.drawShadow("edge.txt", 200, 100, "shadowedge.xml");
+            Assert.Equal(edge, xmlText("shadowedge.xml", "c", "c"));
         }
 
         [Fact]
@@ -162,6 +176,9 @@ namespace Belvivex
             Assert.Contains("<Char code=\"文\" graphic_id=\"1\" sx1=\"0\" sy1 = \"0\" sx2=\"23\" sy2=\"32\" advance = \"23\"", xml);
             Assert.True(File.Exists("kanji0.png"));
             Assert.True(File.Exists("kanji1.png"));
+            drawing.drawKanji("edge.txt", 200, 60, "kanjiedge.XML");
+            Assert.Equal(edge, xmlText("kanjiedge.XML", "Char", "code"));
+            Assert.True(File.Exists("kanjiedge0.png"));
         }
 
         [Fact]
@@ -197,6 +214,11 @@ namespace Belvivex
                 byte[] bytes = data.Skip(72 + index * 20 + part * 4).Take(4).Reverse().ToArray();
                 return (float)Math.Round(BitConverter.ToSingle(bytes, 0), 4);
             }).ToArray();
+        }
+
+        private static string xmlText(string file, string element, string attribute)
+        {
+            return string.Concat(XDocument.Load(file).Descendants(element).Select(node => node.Attribute(attribute).Value));
         }
 
         private static int[] glyphInts(byte[] data, int index)
