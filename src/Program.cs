@@ -116,6 +116,12 @@ namespace Belvivex
                         // pixels less than wide ones, e.g. 20 instead of 24 at size 24.
                         if (ch < 255)
                             charWidth = size - 4;
+                        // A wide glyph may not fit where the narrow advance before it left room.
+                        if (x + charWidth > bg.Width)
+                        {
+                            x = 0;
+                            y += lineHeight;
+                        }
                         graphics.DrawString(ch.ToString(), glyphFont, pinkBrush, new Point(x, y));
                         float left = x;
                         float atlasWidth = width;
@@ -271,6 +277,12 @@ namespace Belvivex
                 {
                     char ch = Convert.ToChar(reader.Read());
                     int charWidth = size;
+                    // A wide glyph may not fit where the narrow advance before it left room.
+                    if (ch >= 255 && x + charWidth > bg.Width)
+                    {
+                        x = 0;
+                        y += rowHeight;
+                    }
                     graphics.DrawString(ch.ToString(), glyphFont, pinkBrush, new Point(x, y));
                     if (ch < 255)
                         charWidth = size - 4;
@@ -325,6 +337,12 @@ namespace Belvivex
                 {
                     char ch = Convert.ToChar(reader.Read());
                     int charWidth = size;
+                    // A wide glyph may not fit where the narrow advance before it left room.
+                    if (ch >= 255 && x + charWidth > bg.Width)
+                    {
+                        x = 0;
+                        y += rowHeight;
+                    }
                     graphics.DrawString(ch.ToString(), glyphFont, pinkBrush, new Point(x, y));
                     if (ch < 255)
                         charWidth = size - 4;
@@ -388,6 +406,12 @@ namespace Belvivex
                         charWidth = size;
                         int code = reader.Read();
                         char ch = Convert.ToChar(code);
+                        // A wide glyph may not fit where the narrow advance before it left room.
+                        if (ch >= 255 && x + charWidth > bg.Width)
+                        {
+                            x = 0;
+                            y += size;
+                        }
                         graphics.DrawString(ch.ToString(), glyphFont, whiteBrush, new Point(x, y));
                         if (ch < 255)
                             charWidth = size - 4;
@@ -449,6 +473,12 @@ namespace Belvivex
                 {
                     char ch = Convert.ToChar(reader.Read());
                     int charWidth = size - 2;
+                    // A wide glyph may not fit where the narrow advance before it left room.
+                    if (ch >= 255 && x + charWidth > bg.Width)
+                    {
+                        x = 0;
+                        y += lineHeight + 2;
+                    }
                     graphics.DrawString(ch.ToString(), font, textBrush, new Point(x, y));
                     if (ch < 255)
                         charWidth = (int)(size * 0.6);

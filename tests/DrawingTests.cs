@@ -17,7 +17,8 @@ namespace Belvivex
     {
         // 13 Latin glyphs, then two CJK glyphs.
         private const string characters = "ABCDEFGHIJKLM中文";
-        // Characters that XML writes as entities.
+        // Nine narrow glyphs, the last two XML markup, leave 20 pixels on a 200-pixel row: too
+        // little for the CJK glyph after them.
         private const string edge = "ABCDEFG&<中\"";
         private Drawing drawing = new Drawing();
 
@@ -47,6 +48,8 @@ namespace Belvivex
             Assert.Equal(new float[] { 0f, 0.48f, 0.1f, 0.74f }, glyphRectangle(data, 10));
             Assert.Equal(new float[] { 0.3f, 0.48f, 0.42f, 0.74f }, glyphRectangle(data, 13));
             Assert.All(Enumerable.Range(0, 15), index => Assert.InRange(glyphRectangle(data, index)[2], 0f, 1f));
+            drawing.snowGlobe("edge.txt", "snow", 200, 100);
+            Assert.Equal(new float[] { 0f, 0.48f, 0.12f, 0.74f }, glyphRectangle(File.ReadAllBytes("font.fnt"), 9));
         }
 
         [Fact]
@@ -103,6 +106,7 @@ namespace Belvivex
             Assert.Contains("<Symbol Char = \"中\">\n<Rect X = \"63\" Y = \"25\" W = \"23\" H = \"24\"/>", xml);
             closingMessageBox(() => drawing.drawPopCap("edge.txt", "popedge", 200, 100));
             Assert.Equal(edge, xmlText("popedge.xml", "Symbol", "Char"));
+            Assert.Contains("<Rect X = \"3\" Y = \"25\" W = \"23\"", File.ReadAllText("popedge.xml"));
         }
 
         [Fact]
@@ -113,6 +117,7 @@ namespace Belvivex
             Assert.Contains("<Symbol Char = \"K\">\n<Rect X = \"3\" Y = \"25\" W = \"19\" H = \"24\"/>", xml);
             closingMessageBox(() => drawing.drawMap("edge.txt", "mapedge", 200, 100));
             Assert.Equal(edge, xmlText("mapedge.xml", "Symbol", "Char"));
+            Assert.Contains("<Rect X = \"3\" Y = \"25\" W = \"23\"", File.ReadAllText("mapedge.xml"));
         }
 
         [Fact]
@@ -125,6 +130,8 @@ namespace Belvivex
             Assert.Equal(new[] { 66, 23, 1, 19, 21, 1100349440, 0, 0 }, glyphInts(data, 1));
             Assert.Equal(new[] { 75, 3, 25, 19, 21, 1100349440, 0, 0 }, glyphInts(data, 10));
             Assert.Equal(new[] { 20013, 63, 25, 23, 21, 1100349440, 0, 0 }, glyphInts(data, 13));
+            drawing.drawNightFall("edge.txt", "night", 200, 100);
+            Assert.Equal(new[] { 20013, 3, 25, 23, 21, 1100349440, 0, 0 }, glyphInts(File.ReadAllBytes("newFont.klfnt"), 9));
         }
 
         [Fact]
@@ -142,9 +149,11 @@ namespace Belvivex
                 Assert.Equal(new Size(200, 100), atlas.Size);
                 Assert.Contains(Enumerable.Range(0, 200 * 100).Select(index => atlas.GetPixel(index % 200, index / 200)), pixel => pixel.ToArgb() == Color.Red.ToArgb());
             }
-            // An upper-case extension still gives the atlas a .png name of its own.
+            // At 230 the CJK glyph follows at 216; an upper-case extension still gives the atlas a
+            // .png name of its own.
             drawing.drawEmily("edge.txt", 230, 100, "#FF0000", "emilyedge.XML");
             Assert.Equal(edge, xmlText("emilyedge.XML", "Char", "c"));
+            Assert.Contains("sw = \"22\" sh = \"22\" width=\"22\" sx = \"1\" sy = \"33\" />", File.ReadAllText("emilyedge.XML"));
             Assert.True(File.Exists("emilyedge.png"));
         }
 
@@ -211,7 +220,7 @@ namespace Belvivex
         {
             return Enumerable.Range(0, 4).Select(part =>
             {
-                byte[] bytes = data.Skip(72 + index * 20 + part * 4).Take(4).Reverse().ToArray();
+                byte[] bytes = data.Skip(12 + BitConverter.ToInt32(data, 4) * 4 + index * 20 + part * 4).Take(4).Reverse().ToArray();
                 return (float)Math.Round(BitConverter.ToSingle(bytes, 0), 4);
             }).ToArray();
         }
