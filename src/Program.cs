@@ -101,7 +101,7 @@ namespace Belvivex
                         // Swaps the two bytes of the UTF-16 code unit so the value is stored high
                         // byte first, e.g. 0x4E2D is written as 0x2D4E and BinaryWriter's
                         // little-endian output then puts 0x4E before 0x2D.
-                        code = (ushort)((ushort)(code << 8) | (ushort)((code & 0xFF00) >> 8));
+                        code = (ushort)(code << 8 | (code & 0xFF00) >> 8);
                         writer.Write(code);
                         // The swapped code is written twice, so each character takes four bytes in
                         // this table.
@@ -223,7 +223,7 @@ namespace Belvivex
                             charWidth = size - 4;
                         // Width and height are always written as size + 2, whichever advance the
                         // glyph used.
-                        string entry = string.Format("{0},{1},{2},{3},{4},", code.ToString(), x.ToString(), y.ToString(), (size + 2).ToString(), (size + 2).ToString());
+                        string entry = string.Format("{0},{1},{2},{3},{4},", code, x, y, size + 2, size + 2);
                         luaWriter.WriteLine(entry);
                         x += charWidth;
                         // Wraps before the next glyph would cross the right edge, judged with this
